@@ -5,6 +5,7 @@ namespace PdmFileInfo.Sample;
 
 internal static class Program
 {
+    [STAThread]
     private static void Main(string[] args)
     {
         IFileStatusReader reader = OperatingSystem.IsWindows() ? new PdmFileStatusReader() : new MockFileStatusReader();

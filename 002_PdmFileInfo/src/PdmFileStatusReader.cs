@@ -8,6 +8,21 @@ public interface IFileStatusReader
     VaultView[] ListViews();
     VaultResolution ResolveVault(string filePath);
     FileCheckoutStatus ReadFile(string filePath, int parentWindowHandle = 0);
+
+    /// <summary>
+    /// Resolves the local folder of each vault view.
+    /// </summary>
+    VaultResolution[] ReadVaultInfo() =>
+        ListViews().Select(view => ResolveVault(view.LocalPath)).ToArray();
+
+    /// <summary>
+    /// Reads the status of each file directly inside each vault view's folder.
+    /// </summary>
+    FileCheckoutStatus[] ReadCheckoutStatus() =>
+        ListViews()
+            .SelectMany(view => Directory.GetFiles(view.LocalPath))
+            .Select(path => ReadFile(path))
+            .ToArray();
 }
 
 public sealed class PdmFileStatusReader : IFileStatusReader

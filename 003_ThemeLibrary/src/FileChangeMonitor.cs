@@ -44,7 +44,7 @@ namespace ThemeLibrary
 
             _watcher = new FileSystemWatcher(directory, filename)
             {
-                NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Size,
+                NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Size | NotifyFilters.FileName,
                 EnableRaisingEvents = true
             };
 

@@ -238,16 +238,13 @@ namespace ThemeLibrary
             }
             catch (Exception ex)
             {
-                if (!startMonitoring)
+                // Show only the first line of the error
+                var errWidth = ex.ToString().IndexOf(Environment.NewLine);
+                if (errWidth == -1)
                 {
-                    // Show only the first line of the error
-                    var errWidth = ex.ToString().IndexOf(Environment.NewLine);
-                    if (errWidth == -1)
-                    {
-                        errWidth = ex.ToString().Length;
-                    }
-                    MessageBox.Show(ex.ToString().Substring(0, errWidth));
+                    errWidth = ex.ToString().Length;
                 }
+                MessageBox.Show(ex.ToString().Substring(0, errWidth));
 
                 return;
             }

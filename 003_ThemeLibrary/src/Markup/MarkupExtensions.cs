@@ -56,7 +56,12 @@ namespace ThemeLibrary.Markup
                 return FreezeBrush(new SolidColorBrush(Colors.Gray));
 
             if (value is SolidColorBrush original)
-                return FreezeBrush(original);
+            {
+                var blended = original.Color.BlendWith(BlendColor, Multiplier);
+                if (Opacity != 1)
+                    blended = Color.FromArgb((byte)(Opacity * 255), blended.R, blended.G, blended.B);
+                return FreezeBrush(new SolidColorBrush(blended));
+            }
 
             if (value is Freezable freezable && freezable.CanFreeze)
             {
@@ -118,7 +123,10 @@ namespace ThemeLibrary.Markup
             }
             else if (value is SolidColorBrush originalBrush)
             {
-                return originalBrush.Color.BlendWith(BlendColor, Multiplier);
+                var result = originalBrush.Color.BlendWith(BlendColor, Multiplier);
+                if (Opacity != 1)
+                    result = Color.FromArgb((byte)(Opacity * 255), result.R, result.G, result.B);
+                return result;
             }
 
             if (this.IsInDesignMode(serviceProvider))

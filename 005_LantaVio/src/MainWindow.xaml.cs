@@ -541,12 +541,12 @@ namespace LantaVio
             {
                 using (HttpClient httpClient = new HttpClient())
                 {
-                    // This timeout covers the whole request, including the body, because GetAsync
-                    // buffers the full response.
+                    // This timeout covers the request up to the response headers; the body is then
+                    // streamed to disk, however long that takes.
                     httpClient.Timeout = TimeSpan.FromSeconds(30);
 
                     // Stream to a temporary file first
-                    using (HttpResponseMessage response = await httpClient.GetAsync(url))
+                    using (HttpResponseMessage response = await httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
                     {
                         response.EnsureSuccessStatusCode();
 

@@ -9,7 +9,7 @@ internal static class Program
     private static void Main(string[] args)
     {
         IFileStatusReader reader = OperatingSystem.IsWindows() ? new PdmFileStatusReader() : new MockFileStatusReader();
-        string[] options = args.Where(path => path.StartsWith("--")).ToArray();
+        string[] options = args.Where(arg => arg.StartsWith("--")).ToArray();
         // Except has set semantics, so a path given twice is read and printed only once, and any
         // argument starting with "--" is dropped as an option rather than read as a path.
         string[] paths = args.Except(options).ToArray();

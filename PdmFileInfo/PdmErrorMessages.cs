@@ -4,9 +4,9 @@ public static class PdmErrorMessages
 {
     public static string Describe(Exception error)
     {
-        // HResult is already an int; the unchecked casts let the 0x8... literals, which exceed int
-        // range, match as negative values.
-        var summary = unchecked((int)error.HResult) switch
+        // The unchecked casts let the 0x8... literals, which exceed int range, match as negative
+        // values.
+        var summary = error.HResult switch
         {
             unchecked((int)0x80040154) =>
                 "The x64 PDM COM client is not registered. Use the company-approved PDM client installation.",

@@ -65,7 +65,7 @@ namespace ThemeLibrary
         {
             if (!string.IsNullOrEmpty(_lastChangedFile))
             {
-                var appDispatcher = (System.Windows.Application.Current as System.Windows.Threading.DispatcherObject)?.Dispatcher;
+                var appDispatcher = System.Windows.Application.Current?.Dispatcher;
 
                 if (appDispatcher != null && !appDispatcher.CheckAccess())
                 {

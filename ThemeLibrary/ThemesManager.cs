@@ -239,12 +239,12 @@ namespace ThemeLibrary
             catch (Exception ex)
             {
                 // Show only the first line of the error
-                var errWidth = ex.ToString().IndexOf(Environment.NewLine);
-                if (errWidth == -1)
+                var firstLineLength = ex.ToString().IndexOf(Environment.NewLine);
+                if (firstLineLength == -1)
                 {
-                    errWidth = ex.ToString().Length;
+                    firstLineLength = ex.ToString().Length;
                 }
-                MessageBox.Show(ex.ToString().Substring(0, errWidth));
+                MessageBox.Show(ex.ToString().Substring(0, firstLineLength));
 
                 return;
             }
@@ -405,8 +405,8 @@ namespace ThemeLibrary
                 return;
             }
             UseSystemAccent = false;
-            var variant1 = (Color)ColorConverter.ConvertFromString(color);
-            SetAccentColor(variant1);
+            var accent = (Color)ColorConverter.ConvertFromString(color);
+            SetAccentColor(accent);
         }
 
         Color? _accentColor;

@@ -168,8 +168,8 @@ namespace ThemeLibrary.Markup
             }
             else if (value is SolidColorBrush originalBrush)
             {
-                var originalColor2 = originalBrush.Color;
-                var result = new SolidColorBrush(Color.FromArgb((byte)(originalColor2.A * normalizedAlpha), originalColor2.R, originalColor2.G, originalColor2.B));
+                var brushColor = originalBrush.Color;
+                var result = new SolidColorBrush(Color.FromArgb((byte)(brushColor.A * normalizedAlpha), brushColor.R, brushColor.G, brushColor.B));
                 if (result.CanFreeze)
                     result.Freeze();
                 return result;

@@ -64,15 +64,13 @@ namespace MibeLix {
         }
 
         public void ShowData() {
-            var c1 = (SolidColorBrush)new BrushConverter().ConvertFrom("#6CC655");
-            var c2 = (SolidColorBrush)new BrushConverter().ConvertFrom("#88cd5b4d");
+            var sourceHighlight = (SolidColorBrush)new BrushConverter().ConvertFrom("#6CC655");
+            var destinationHighlight = (SolidColorBrush)new BrushConverter().ConvertFrom("#88cd5b4d");
             Path1.Text = Path.GetDirectoryName(FileSource.FullName) + "\\";
             Path2.Text = Path.GetDirectoryName(FileDestination.FullName) + "\\";
-            string file1 = Path.GetFileName(FileSource.FullName);
-            string file2 = Path.GetFileName(FileDestination.FullName);
             // Only the destination name is shown, spanning both rows, so one name stands for both
             // paths.
-            File1.Text = file2;
+            File1.Text = Path.GetFileName(FileDestination.FullName);
             System.Windows.Controls.Grid.SetRowSpan(File1, 2);
 
             // Dates are compared by their ToString form, so two times that differ by less than
@@ -81,30 +79,30 @@ namespace MibeLix {
             string d2 = FileDestination.LastWriteTime.ToString();
             Date1.Text = d1;
             Date2.Text = d2;
-            // Equal values collapse into one cell spanning both rows. Otherwise c1 marks the
-            // source row when it is newer, and c2 marks the destination row when it is newer.
+            // Equal values collapse into one cell spanning both rows. Otherwise the source row is
+            // highlighted when it is newer, and the destination row when it is newer.
             if (d1 == d2) {
                 System.Windows.Controls.Grid.SetRowSpan(Date1, 2);
                 Date2.Visibility = Visibility.Collapsed;
             } else if (FileSource.LastWriteTime > FileDestination.LastWriteTime) {
-                Date1.Background = c1;
+                Date1.Background = sourceHighlight;
             } else {
-                Date2.Background = c2;
+                Date2.Background = destinationHighlight;
             }
             
             string sizes1 = FileSource.Length.ToString() + " B";
             string sizes2 = FileDestination.Length.ToString() + " B";
             this.Size1.Text = sizes1;
             this.Size2.Text = sizes2;
-            // The same rule applies to sizes: c1 marks a larger source and c2 marks a larger
-            // destination. Equal lengths share one cell.
+            // The same rule applies to sizes: a larger source or a larger destination is
+            // highlighted. Equal lengths share one cell.
             if (sizes1 == sizes2) {
                 System.Windows.Controls.Grid.SetRowSpan(Size1, 2);
                 Size2.Visibility = Visibility.Collapsed;
             } else if (FileSource.Length > FileDestination.Length) {
-                Size1.Background = c1;
+                Size1.Background = sourceHighlight;
             } else {
-                Size2.Background = c2;
+                Size2.Background = destinationHighlight;
             }
         }
         

@@ -46,16 +46,16 @@ namespace MibeLix {
         private void TextBlock_MouseDown(object sender, MouseButtonEventArgs e) {
             if (e.ClickCount == 2) {
                 // Create the TextBox to show the text inside the TextBlock.
-                TextBox TIT = new TextBox();
+                TextBox editableTextBox = new TextBox();
                 // A new read-only TextBox is built on every double-click and shows a copy of the
                 // current text.
-                TIT.Name = "EditableTextBox";
-                TIT.Text = this.TB.Text;
-                TIT.IsReadOnly = true;
-                TIT.TextWrapping = TextWrapping.Wrap;
-                TIT.FontSize = 10;
-                TIT.MinHeight = 10;
-                ScrollViewer.SetHorizontalScrollBarVisibility(TIT, ScrollBarVisibility.Disabled);
+                editableTextBox.Name = "EditableTextBox";
+                editableTextBox.Text = this.TB.Text;
+                editableTextBox.IsReadOnly = true;
+                editableTextBox.TextWrapping = TextWrapping.Wrap;
+                editableTextBox.FontSize = 10;
+                editableTextBox.MinHeight = 10;
+                ScrollViewer.SetHorizontalScrollBarVisibility(editableTextBox, ScrollBarVisibility.Disabled);
 
                 // Set up the data-binding.
                 Binding binding = new Binding("TextInside");
@@ -65,14 +65,14 @@ namespace MibeLix {
 
                 // Hide the TextBlock and add the created TextBox in its place
                 this.TBHolder.Visibility = Visibility.Collapsed;
-                this.HolderGrid.Children.Add(TIT);
+                this.HolderGrid.Children.Add(editableTextBox);
 
                 // Focus the TextBox and set up the handler for LostFocus
-                TIT.Focus();
+                editableTextBox.Focus();
                 // Stops the double-click from reaching parent elements.
                 e.Handled = true;
-                TIT.LostFocus += EditableTextBox_LostFocus;
-                TIT.PreviewMouseDown += TripleClickSelectingTextBox_PreviewMouseDown;
+                editableTextBox.LostFocus += EditableTextBox_LostFocus;
+                editableTextBox.PreviewMouseDown += TripleClickSelectingTextBox_PreviewMouseDown;
             }
         }
 

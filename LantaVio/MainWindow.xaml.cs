@@ -18,7 +18,7 @@ namespace LantaVio
     /// </summary>
     public partial class MainWindow : Window
     {
-        private string _exePath = ResolveInstallDir();
+        private string _installDir = ResolveInstallDir();
 
         private static string ResolveInstallDir()
         {
@@ -35,7 +35,7 @@ namespace LantaVio
 
         private string? _archiveFullPath;
         private bool _isBeta = false;
-        private bool ocStarted = false;
+        private bool bravoLiaStarted = false;
 
         public MainWindow()
         {
@@ -45,7 +45,7 @@ namespace LantaVio
 
         private async void WaitAndUpdate()
         {
-            _archiveFullPath = Path.Combine(_exePath, "update.zip");
+            _archiveFullPath = Path.Combine(_installDir, "update.zip");
 
             bool alwaysAhead = false;
 
@@ -59,7 +59,7 @@ namespace LantaVio
             if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
                 alwaysAhead = true;
 
-            _isBeta = File.Exists(Path.Combine(_exePath, "BetaInformation.txt"));
+            _isBeta = File.Exists(Path.Combine(_installDir, "BetaInformation.txt"));
 
             // ARM64 machines get their own version, hash and archive files via this suffix, used
             // in every URL below.
@@ -151,8 +151,8 @@ namespace LantaVio
 
                     // Run on the thread pool so the polling loop does not block the UI; the loop
                     // marshals its text updates back through the Dispatcher.
-                    bool ocClosed = await Task.Run(() => WaitForOCToClose());
-                    if (!ocClosed)
+                    bool bravoLiaClosed = await Task.Run(() => WaitForBravoLiaToClose());
+                    if (!bravoLiaClosed)
                     {
                         Quit();
                         return;
@@ -160,12 +160,12 @@ namespace LantaVio
 
                     WaitingDP.Visibility = Visibility.Hidden;
                     pbHolder.Visibility = Visibility.Visible;
-                    if (File.Exists(Path.Combine(_exePath!, "bravoliaconnector.exe")))
+                    if (File.Exists(Path.Combine(_installDir, "bravoliaconnector.exe")))
                     {
                         TerminateConnectorProcess();
                     }
 
-                    Unpack(_exePath, _archiveFullPath);
+                    Unpack(_installDir, _archiveFullPath);
                 }
                 else
                 {
@@ -210,8 +210,8 @@ namespace LantaVio
                                         if (hash.Equals(checkSum, System.StringComparison.OrdinalIgnoreCase))
                                         {
                                             WaitingMessage.Text = "Waiting for BravoLia to close...";
-                                            bool ocClosed = await Task.Run(() => WaitForOCToClose());
-                                            if (!ocClosed)
+                                            bool bravoLiaClosed = await Task.Run(() => WaitForBravoLiaToClose());
+                                            if (!bravoLiaClosed)
                                             {
                                                 Quit();
                                                 return;
@@ -219,12 +219,12 @@ namespace LantaVio
 
                                             WaitingDP.Visibility = Visibility.Hidden;
                                             pbHolder.Visibility = Visibility.Visible;
-                                            if (File.Exists(Path.Combine(_exePath!, "bravoliaconnector.exe")))
+                                            if (File.Exists(Path.Combine(_installDir, "bravoliaconnector.exe")))
                                             {
                                                 TerminateConnectorProcess();
                                             }
 
-                                            Unpack(_exePath, _archiveFullPath);
+                                            Unpack(_installDir, _archiveFullPath);
                                             return;
                                         }
                                     }
@@ -257,7 +257,7 @@ namespace LantaVio
             }
         }
 
-        private async Task<bool> WaitForOCToClose()
+        private async Task<bool> WaitForBravoLiaToClose()
         {
             Process[] proc = null!;
             int waitedMs = 0;
@@ -407,7 +407,7 @@ namespace LantaVio
                         }
                         catch { }
 
-                        StartOC();
+                        StartBravoLia();
                         // Exit code 0 reports success; every other Quit path uses the default of
                         // 1.
                         Quit("", 0);
@@ -416,8 +416,8 @@ namespace LantaVio
                     {
                         try
                         {
-                            File.WriteAllText(Path.Combine(_exePath!, "UpdateLog.txt"),
-                                ex.Message + ex.StackTrace!.ToString());
+                            File.WriteAllText(Path.Combine(_installDir, "UpdateLog.txt"),
+                                ex.Message + ex.StackTrace);
                             try
                             {
                                 File.Delete(_archiveFullPath);
@@ -448,7 +448,7 @@ namespace LantaVio
                                        "\r\nPlease send error (UpdateLog.txt) to support@downloads.example";
                             }
                             MessageBox.Show(msg);
-                            StartOC();
+                            StartBravoLia();
                             Quit();
                         }));
                     }
@@ -477,19 +477,19 @@ namespace LantaVio
             }), System.Windows.Threading.DispatcherPriority.Background);
         }
 
-        private void StartOC()
+        private void StartBravoLia()
         {
             // The flag makes sure the program is launched at most once, even if both the success
             // and error paths call this.
-            if (ocStarted)
+            if (bravoLiaStarted)
             {
                 return;
             }
 
-            ocStarted = true;
+            bravoLiaStarted = true;
             try
             {
-                string exePath = Path.Combine(_exePath, "bravolia.exe");
+                string exePath = Path.Combine(_installDir, "bravolia.exe");
                 if (File.Exists(exePath))
                 {
                     ProcessStartInfo startInfo = new ProcessStartInfo(exePath)
@@ -552,7 +552,7 @@ namespace LantaVio
 
                         // Download to a temporary name so a broken transfer never leaves a partial
                         // update.zip that a later run would pick up.
-                        string updateTempFile = Path.Combine(_exePath!, "update-temp.zip");
+                        string updateTempFile = Path.Combine(_installDir, "update-temp.zip");
 
                         if (File.Exists(updateTempFile))
                         {
@@ -563,7 +563,7 @@ namespace LantaVio
                             await response.Content.CopyToAsync(fs);
                         }
 
-                        string updateFile = Path.Combine(_exePath!, "update.zip");
+                        string updateFile = Path.Combine(_installDir, "update.zip");
 
                         if (File.Exists(updateFile))
                         {
@@ -644,10 +644,7 @@ namespace LantaVio
                 if (!Version.TryParse(version, out var v))
                     return string.Empty;
 
-                string normalized;
-                normalized = v.ToString();
-
-                return normalized;
+                return v.ToString();
             }
             catch (Exception ex)
             {
